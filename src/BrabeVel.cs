@@ -12,9 +12,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using System.Windows.Interop;
-using System.Windows.Media.Animation;
-using System.Windows.Media.Effects;
 using System.Xml;
 using System.IO.Compression;
 sealed class MayaTarget

@@ -1,0 +1,2 @@
+# Placeholder toolkit script.
+print("Polystuff")
