@@ -136,14 +136,14 @@ internal sealed class OnlinePackage : IDisposable
     }
     private static long CopyLimited(Stream input, Stream output, long limit, Action<long> progress)
     {
-        byte[] buffer = new byte[64 * 1024]; long total = 0; var stopwatch = Stopwatch.StartNew(); long lastReported = -1; int read;
+        byte[] buffer = new byte[64 * 1024]; long total = 0; var stopwatch = Stopwatch.StartNew(); long lastReported = -200; int read;
         while ((read = input.Read(buffer, 0, buffer.Length)) > 0)
         {
             // The check runs before the write, so at most `limit` bytes ever reach the output. The
             // 5-minute cap is measured between reads, so a read that blocks is bounded only by
             // ReadWriteTimeout.
             total += read; if (total > limit || stopwatch.Elapsed.TotalMinutes > 5) throw new IOException("Download limit exceeded. Please try again.");
-            // Progress is throttled to about one call every 200 ms. lastReported starts at -1 so
+            // Progress is throttled to about one call every 200 ms. lastReported starts at -200 so
             // the first chunk reports straight away.
             output.Write(buffer, 0, read); if (progress != null && stopwatch.ElapsedMilliseconds - lastReported >= 200) { progress(total); lastReported = stopwatch.ElapsedMilliseconds; }
         }

@@ -19,6 +19,7 @@ public class CommandLineTests
         TestEnvironment.Register(root);
 
         Assert.Equal(0, Run("--install"));
+        Assert.Contains("Downloading 2.1.0.0 - 100%", File.ReadAllText(resultFile));
         Assert.Contains("3 files copied", File.ReadAllText(resultFile));
         Assert.True(File.Exists(Path.Combine(root, "scripts", "polystuff.py")));
         Assert.Equal("+ Polystuff 2.1.0.0 " + root, File.ReadAllText(TestEnvironment.ModuleFile).Trim());
