@@ -20,6 +20,7 @@ public sealed class TestRun : ICollectionFixture<TestRun>, IDisposable
     public void Dispose()
     {
         TestEnvironment.Release.Kill();
+        Directory.Delete(TestEnvironment.Temp, true);
     }
 }
 
