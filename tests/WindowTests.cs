@@ -7,7 +7,7 @@ using System.Windows.Forms;
 using Xunit;
 
 /// <summary>
-/// The installer window on Xvfb, its message loop on a thread of its own as Program.Main runs it.
+/// The installer window on Xvfb, driven through its own buttons on a message-loop thread.
 /// </summary>
 [Collection("Installer")]
 public class WindowTests
