@@ -123,8 +123,9 @@ internal static class PolystuffInstaller
         }
         try
         {
-            DeleteExcept(Path.GetFullPath(root), Path.GetFullPath(installerRoot).TrimEnd(Path.DirectorySeparatorChar));
-            string container = Path.GetDirectoryName(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar));
+            string fullRoot = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar);
+            DeleteExcept(fullRoot, Path.GetFullPath(installerRoot).TrimEnd(Path.DirectorySeparatorChar));
+            string container = Path.GetDirectoryName(fullRoot);
             if (Directory.Exists(container) && Directory.GetFileSystemEntries(container).Length == 0)
             {
                 Directory.Delete(container);
