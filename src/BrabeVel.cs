@@ -193,10 +193,10 @@ internal sealed class OnlinePackage : IDisposable
     internal static void Verify(string root, string expectedVersion)
     {
         string package = Path.Combine(root, "package"); var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = 4 * 1024 * 1024 };
-        var document = new XmlDocument(); document.XmlResolver = null; using (var reader = XmlReader.Create(Path.Combine(package, "Sydetec.build.xml"), settings)) document.Load(reader); var root_element = document.DocumentElement;
-        if (root_element == null || root_element.Name != "SydetecBuild" || root_element.GetAttribute("version") != expectedVersion) throw new IOException("Package version does not match the release.");
+        var document = new XmlDocument(); document.XmlResolver = null; using (var reader = XmlReader.Create(Path.Combine(package, "Sydetec.build.xml"), settings)) document.Load(reader); var rootElement = document.DocumentElement;
+        if (rootElement == null || rootElement.Name != "SydetecBuild" || rootElement.GetAttribute("version") != expectedVersion) throw new IOException("Package version does not match the release.");
         var files = new HashSet<string>(StringComparer.OrdinalIgnoreCase); files.Add(Path.GetFullPath(Path.Combine(package, "Sydetec.build.xml")));
-        foreach (XmlElement file in root_element.SelectNodes("File"))
+        foreach (XmlElement file in rootElement.SelectNodes("File"))
         {
             string path = SafePath(package, file.GetAttribute("path")); long length;
             // files.Add rejects a manifest listing one path twice. Size is checked before hashing
