@@ -233,7 +233,7 @@ internal sealed class InstallerForm : Form
             InstallerTheme updated = InstallerTheme.ForWindows();
             // ForWindows is compared by reference. This assumes it returns shared theme instances,
             // so an unchanged preference does not repaint everything.
-            if (!manualTheme && (object)updated != (object)theme)
+            if (!manualTheme && updated != theme)
             {
                 ApplyTheme(updated);
             }
