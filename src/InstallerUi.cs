@@ -744,8 +744,8 @@ internal sealed class InstallerForm : Form
             return;
         }
         // Keep the glow window just below this form in z-order. The flags value 83 is the
-        // combination named above.
-        glowForm.UpdateGlow(Bounds, 8);
+        // combination named below.
+        glowForm.UpdateGlow(Bounds, UiMetrics.CornerRadius);
         // SWP_NOSIZE | SWP_NOMOVE | SWP_NOACTIVATE | SWP_SHOWWINDOW
         NativeMethods.SetWindowPos(glowForm.Handle, Handle, 0, 0, 0, 0, 83);
     }
